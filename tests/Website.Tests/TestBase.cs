@@ -1,0 +1,67 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Web.Script.Serialization;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Each test starts from the shipped PBX data and the registry values that the installer writes, with tracing on.
+public abstract class TestBase : VGglobal
+{
+    protected const string Module = "test";
+    protected const string VisualGroupsKey = @"SOFTWARE\Swyx\VisualGroups";
+    protected readonly string LogFile = Path.Combine(Environment.GetEnvironmentVariable("VG_STUB_DIR"), string.Format("test-{0}.log", Guid.NewGuid()));
+    protected static readonly string PbxData = Environment.GetEnvironmentVariable("VG_PBX_DATA");
+
+    protected TestBase()
+    {
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pbx.json"), PbxData, true);
+        Registry.CurrentUser.DeleteSubKeyTree(VisualGroupsKey, false);
+        Registry.LocalMachine.DeleteSubKeyTree(VisualGroupsKey, false);
+        foreach (string module in new[] { Module, "admin", "wallboard" })
+        {
+            SetTracing(module, 4);
+        }
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(VisualGroupsKey))
+        {
+            key.SetValue("swyxserver", "localhost");
+        }
+    }
+
+    protected void SetTracing(string module, int level)
+    {
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(string.Format(@"Software\Swyx\VisualGroups\{0}\CurrentVersion\Tracing", module)))
+        {
+            key.SetValue("logfile", LogFile);
+            key.SetValue(module, level.ToString());
+        }
+    }
+
+    protected static byte[] Protect(string sqlpassword)
+    {
+        return ProtectedData.Protect(Encoding.UTF8.GetBytes(sqlpassword), sql_entropy, DataProtectionScope.LocalMachine);
+    }
+
+    // Changes the test's own copy of the PBX data.
+    protected static void ChangePbxData(Action<Dictionary<string, object>> change)
+    {
+        JavaScriptSerializer serializer = new JavaScriptSerializer();
+        Dictionary<string, object> data = (Dictionary<string, object>)serializer.DeserializeObject(File.ReadAllText(PbxData));
+        change(data);
+        File.WriteAllText(PbxData, serializer.Serialize(data));
+    }
+
+    protected static void AddPbxUser(Dictionary<string, object> data, int userId, int featureProfileId)
+    {
+        data["Users"] = new List<object>(((IEnumerable)data["Users"]).Cast<object>())
+        {
+            new Dictionary<string, object> { { "UserID", userId }, { "Name", "user" + userId }, { "FeatureProfileID", featureProfileId } }
+        };
+    }
+}
