@@ -1,10 +1,13 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Web;
+using System.Web.SessionState;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using Xunit;
@@ -31,7 +34,38 @@ public abstract class TestBase : VGglobal
         using (RegistryKey key = Registry.LocalMachine.CreateSubKey(VisualGroupsKey))
         {
             key.SetValue("swyxserver", "localhost");
+            key.SetValue("datasource", "localhost");
+            key.SetValue("database", "visualgroups");
+            key.SetValue("sqluser", Environment.GetEnvironmentVariable("VG_SQL_USER"));
+            key.SetValue("sqlpassword", Protect(Environment.GetEnvironmentVariable("VG_SQL_PASSWORD")));
         }
+        Sql("delete from svg_ta_globalsettings");
+        Sql("delete from svg_ta_users");
+    }
+
+    // Runs a statement on the VisualGroups database.
+    protected static void Sql(string statement)
+    {
+        using (SqlConnection connection = new SqlConnection(get_registry_generalconnectionstring(Module)))
+        using (SqlCommand command = new SqlCommand(statement, connection))
+        {
+            connection.Open();
+            command.ExecuteNonQuery();
+        }
+    }
+
+    // Puts an administrator's name and password into the ASP.NET session, as the site's sign-in does, in an app domain
+    // that holds the site's paths as ASP.NET's hosting sets them (System.Web's configuration reads them).
+    protected static void SignIn(string username, string password)
+    {
+        AppDomain.CurrentDomain.SetData(".appVPath", "/");
+        AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+        HttpContext context = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(new StringWriter()));
+        SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("test", new SessionStateItemCollection(),
+            new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+        context.Session["username"] = username;
+        context.Session["password"] = password;
+        HttpContext.Current = context;
     }
 
     protected void SetTracing(string module, int level)
@@ -55,6 +89,12 @@ public abstract class TestBase : VGglobal
         Dictionary<string, object> data = (Dictionary<string, object>)serializer.DeserializeObject(File.ReadAllText(PbxData));
         change(data);
         File.WriteAllText(PbxData, serializer.Serialize(data));
+    }
+
+    protected static List<Dictionary<string, object>> PbxUsers()
+    {
+        Dictionary<string, object> data = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(PbxData));
+        return ((IEnumerable)data["Users"]).Cast<Dictionary<string, object>>().ToList();
     }
 
     protected static void AddPbxUser(Dictionary<string, object> data, int userId, int featureProfileId)

@@ -61,6 +61,7 @@ public class RegistryTests : TestBase
         const string queuegeneralcon = "Data Source=dbhost;Initial Catalog=visualgroups;User Id=vguser;Password=hidden;";
         using (RegistryKey key = Registry.LocalMachine.CreateSubKey(VisualGroupsKey))
         {
+            key.DeleteValue("sqlpassword");
             key.SetValue("datasource", "other");
             key.SetValue("database", "other");
             key.SetValue("sqluser", "other");
