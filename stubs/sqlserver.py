@@ -108,9 +108,7 @@ class Reader:
 def rpc_parameters(data):
     """Reads an RPC request's parameters as (name, value) pairs; strings come back as str, binaries as bytes."""
     r = Reader(data, struct.unpack_from("<I", data)[0])
-    if r.unpack("<H") == 0xFFFF:
-        r.unpack("<H")
-    else:
+    if r.unpack("<H") != 0xFFFF or r.unpack("<H") != 10:  # procedure id 10: sp_executesql
         raise ValueError("only sp_executesql is served")
     r.unpack("<H")
     params = []
