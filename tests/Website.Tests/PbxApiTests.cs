@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 public class PbxApiTests : TestBase
@@ -8,6 +10,14 @@ public class PbxApiTests : TestBase
     {
         Assert.True(check_swyx_userlogin(Module, "Administrator", "swyx-admin"));
         Assert.False(check_swyx_userlogin(Module, "Administrator", "wrong"));
+        Assert.DoesNotContain("AccessToken", File.ReadAllText(LogFile));
+    }
+
+    [Fact]
+    public void UserLoginIsRefusedWhereThePbxCertificateDoesNotNameTheServer()
+    {
+        Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + VisualGroupsKey, "swyxserver", "127.0.0.1");
+        Assert.False(check_swyx_userlogin(Module, "Administrator", "swyx-admin"));
     }
 
     [Fact]

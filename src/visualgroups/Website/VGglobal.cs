@@ -1071,7 +1071,7 @@ public class VGglobal
             var httpWebRequest = (HttpWebRequest)WebRequest.Create(myurl);
             httpWebRequest.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) =>
             {
-                return true;
+                return sslPolicyErrors == SslPolicyErrors.None;
             };
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "POST";
@@ -1093,7 +1093,7 @@ public class VGglobal
             using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
             {
                 var result = streamReader.ReadToEnd();
-                VGglobal.global_log_to_file(callingmodule, string.Format("Response is {0} and json = {1}", httpResponse.StatusCode, result), 773, 4);
+                VGglobal.global_log_to_file(callingmodule, string.Format("Response is {0}", httpResponse.StatusCode), 773, 4);
 
                 // we retrieved an admin token?
 
