@@ -482,11 +482,9 @@ public class VGglobal
         bool success = false;
         int questionmisc = 1000;
         string errormessage = string.Empty;
-        int questionstate = 0;
+        int resultstate = 0;
 
-        string dragonname = string.Empty;
-
-        dragonname = "VG_License_user";
+        string licenseusername = "VG_License_user";
 
         userid = 0;
 
@@ -533,29 +531,29 @@ public class VGglobal
 
 
             questionmisc = 1010;
-            SWConfigDataClientLib.Proxies.Users.UserEntry eMNNew = new SWConfigDataClientLib.Proxies.Users.UserEntry();
+            SWConfigDataClientLib.Proxies.Users.UserEntry newuserentry = new SWConfigDataClientLib.Proxies.Users.UserEntry();
 
             questionmisc = 1011;
-            eMNNew.SetDefaultValues();
+            newuserentry.SetDefaultValues();
             questionmisc = 1012;
-            eMNNew.Name = dragonname;
+            newuserentry.Name = licenseusername;
 
             byte[] randombytes = new byte[12];
             using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
             {
                 rng.GetBytes(randombytes);
             }
-            string sipext = string.Format("{0}_PK{2}yZZ!@!_{1}_ruy", BitConverter.ToUInt32(randombytes, 0), BitConverter.ToUInt32(randombytes, 4), BitConverter.ToUInt32(randombytes, 8));
-            eMNNew.IpPbxPasswordDecrypted = sipext;
+            string licenseuserpassword = string.Format("{0}_PK{2}yZZ!@!_{1}_ruy", BitConverter.ToUInt32(randombytes, 0), BitConverter.ToUInt32(randombytes, 4), BitConverter.ToUInt32(randombytes, 8));
+            newuserentry.IpPbxPasswordDecrypted = licenseuserpassword;
 
             questionmisc = 1013;
-            eMNNew.ShortName = "visgroup";
+            newuserentry.ShortName = "visgroup";
             questionmisc = 1014;
-            eMNNew.LocationID = globcfgitems.DefautLocationID;
+            newuserentry.LocationID = globcfgitems.DefautLocationID;
             questionmisc = 1015;
-            eMNNew.AdminProfileID = admprofileid;
+            newuserentry.AdminProfileID = admprofileid;
             questionmisc = 1016;
-            eMNNew.ProfileID = globcfgitems.ReadGlobalConfigIntItem("Setup", "AccessProfile", "AllCallsId", -1);
+            newuserentry.ProfileID = globcfgitems.ReadGlobalConfigIntItem("Setup", "AccessProfile", "AllCallsId", -1);
 
 
             questionmisc = 1017;
@@ -570,7 +568,7 @@ public class VGglobal
 
             if (GetSmartGroupFeatureProfileIDs_static(callingmodule, adminlibmanager, ref smartgroupqueue, ref smartgroupreporting, ref smartgroupdeactivated, ref errormessage) < 0)
             {
-                global_log_to_file(callingmodule, string.Format(@"GetSmartGroupFeatureProfileIDs for queuename {0} returned {1}", dragonname, errormessage), 72, 0);
+                global_log_to_file(callingmodule, string.Format(@"GetSmartGroupFeatureProfileIDs for queuename {0} returned {1}", licenseusername, errormessage), 72, 0);
 
                 return false;
             }
@@ -581,62 +579,62 @@ public class VGglobal
                 questionmisc = 1080;
                 errormessage = string.Format(@"Featureprofiles not found (""VisualGroups Standard"" or ""VisualGroups Enhanced"" or ""Deactivated""");
                 questionmisc = 1081;
-                VGglobal.global_log_to_file("admin", string.Format("Featureprofiles not found (\"VisualGroups Standard\" or \"VisualGroups Enhanced\" or \"Deactivated\" for queuename {0}", dragonname), 72, 0);
+                VGglobal.global_log_to_file("admin", string.Format("Featureprofiles not found (\"VisualGroups Standard\" or \"VisualGroups Enhanced\" or \"Deactivated\" for queuename {0}", licenseusername), 72, 0);
                 questionmisc = 1082;
                 return false;
             }
             if (smartgroupreporting != 0)
             {
                 questionmisc = 1083;
-                eMNNew.FeatureProfileID = smartgroupreporting;
+                newuserentry.FeatureProfileID = smartgroupreporting;
                 questionmisc = 1084;
             }
             else if (smartgroupqueue != 0)
             {
                 questionmisc = 1085;
-                eMNNew.FeatureProfileID = smartgroupqueue;
+                newuserentry.FeatureProfileID = smartgroupqueue;
             }
             else
             {
                 questionmisc = 1085;
-                eMNNew.FeatureProfileID = smartgroupdeactivated;
+                newuserentry.FeatureProfileID = smartgroupdeactivated;
             }
             questionmisc = 1021;
-            eMNNew.IpPbxLoginAllowed = true;
+            newuserentry.IpPbxLoginAllowed = true;
             questionmisc = 1022;
-            eMNNew.AutoLogin = false;
+            newuserentry.AutoLogin = false;
             questionmisc = 1023;
-            eMNNew.MobileExtensionEnabled = false;
+            newuserentry.MobileExtensionEnabled = false;
             questionmisc = 1024;
-            eMNNew.SIPLoginAllowed = false;
+            newuserentry.SIPLoginAllowed = false;
             questionmisc = 1025;
-            eMNNew.WindowsLoginAllowed = false;
+            newuserentry.WindowsLoginAllowed = false;
             questionmisc = 1026;
-            eMNNew.H323LoginAllowed = false;
+            newuserentry.H323LoginAllowed = false;
             questionmisc = 10260;
-            eMNNew.Locked = false;
+            newuserentry.Locked = false;
             questionmisc = 10261;
-            eMNNew.CodecG729 = true;
+            newuserentry.CodecG729 = true;
 
             questionmisc = 1027;
-            eMNNew.CodecT38 = false;
+            newuserentry.CodecT38 = false;
             questionmisc = 1028;
-            eMNNew.CodecTransparent = true;
+            newuserentry.CodecTransparent = true;
 
             questionmisc = 1029;
-            eMNNew.Comment = "Automatically created VisualGroups account";
+            newuserentry.Comment = "Automatically created VisualGroups account";
 
-            useren.PrimaryCollection.Add(eMNNew);
+            useren.PrimaryCollection.Add(newuserentry);
 
             questionmisc = 1030;
             useren.Update();
             questionmisc = 1031;
 
-            if (eMNNew.UserID == -1)
+            if (newuserentry.UserID == -1)
             {
                 questionmisc = 1032;
-                global_log_to_file(callingmodule, string.Format("Error creating user {0}, already existing, -1.", dragonname), 81, 0);
-                questionstate = -4;
+                global_log_to_file(callingmodule, string.Format("Error creating user {0}, already existing, -1.", licenseusername), 81, 0);
+                resultstate = -4;
 
                 questionmisc = 1033;
                 int swyxuserid = -1;
@@ -649,20 +647,20 @@ public class VGglobal
             else
             {
                 questionmisc = 1034;
-                userid = eMNNew.UserID;
+                userid = newuserentry.UserID;
                 questionmisc = 1035;
-                global_log_to_file(callingmodule, string.Format("User created {0}, new userid: {1}. Before writing registry", dragonname, userid), 81, 4);
-                write_swyx_userinfo(callingmodule, userid, dragonname, sipext);
+                global_log_to_file(callingmodule, string.Format("User created {0}, new userid: {1}. Before writing registry", licenseusername, userid), 81, 4);
+                write_swyx_userinfo(callingmodule, userid, licenseusername, licenseuserpassword);
 
                 int swyxuserid = -1;
                 string swyxusername = string.Empty;
                 string swyxpassword = string.Empty;
                 VGglobal.get_swyxuserinfo(callingmodule, ref swyxuserid, ref swyxusername, ref swyxpassword);
 
-                global_log_to_file(callingmodule, string.Format("checking swyxuserid {0} {1} swyxusername {2} {3} password **** **** ",userid, swyxuserid, dragonname, swyxusername, sipext, swyxpassword), 81, 4);
+                global_log_to_file(callingmodule, string.Format("checking swyxuserid {0} {1} swyxusername {2} {3} password **** **** ",userid, swyxuserid, licenseusername, swyxusername, licenseuserpassword, swyxpassword), 81, 4);
 
 
-                questionstate = 0;
+                resultstate = 0;
 
 
             }
@@ -670,12 +668,12 @@ public class VGglobal
         catch (Exception e)
         {
             errormessage = string.Format("Error in create_swyx_queueuser {0}.", e.Message);
-            global_log_to_file(callingmodule, string.Format("{2} Error in create user {1}: {0}", e.Message, dragonname, questionmisc), 82, 0);
+            global_log_to_file(callingmodule, string.Format("{2} Error in create user {1}: {0}", e.Message, licenseusername, questionmisc), 82, 0);
 
-            questionstate = -6;
+            resultstate = -6;
         }
-        global_log_to_file(callingmodule, string.Format("Returning from create_swyx_queueuser: {0}", questionstate), 83, 4);
-        if (questionstate < 0)
+        global_log_to_file(callingmodule, string.Format("Returning from create_swyx_queueuser: {0}", resultstate), 83, 4);
+        if (resultstate < 0)
             success = false;
         else
             success = true;
