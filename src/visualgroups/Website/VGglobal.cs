@@ -730,9 +730,8 @@ public class VGglobal
         try
         {
             // encrypt the password
-            byte[] costpassword = new byte[512];
-            costpassword = Encoding.UTF8.GetBytes(swyxpassword);
-            costpassword = ProtectedData.Protect(costpassword, VGglobal.sql_entropy, DataProtectionScope.LocalMachine);
+            byte[] passwordbytes = Encoding.UTF8.GetBytes(swyxpassword);
+            passwordbytes = ProtectedData.Protect(passwordbytes, VGglobal.sql_entropy, DataProtectionScope.LocalMachine);
 
 
             string ggc = get_registry_generalconnectionstring(callingmodule);
@@ -741,14 +740,14 @@ public class VGglobal
                 sqlCon.Open();
                 string queryz;
                 queryz = string.Format("select count(*) from svg_ta_globalsettings where settingname = 'swyxuserid'");
-                int fex = 0;
+                int anz = 0;
                 using (SqlCommand cmSel = new SqlCommand(queryz, sqlCon))
                 {
                     VGglobal.global_log_to_file(callingmodule, queryz, 344, 4);
-                    fex = (int)cmSel.ExecuteScalar();
+                    anz = (int)cmSel.ExecuteScalar();
                 }
 
-                if (fex == 0)
+                if (anz == 0)
                 {
                     queryz = string.Format(@"Insert into svg_ta_globalsettings ([settingname], [settingvalue]) values ('swyxuserid', '{0}')", swyxuserid);
                 }
@@ -768,9 +767,9 @@ public class VGglobal
                 using (SqlCommand cmSel = new SqlCommand(queryz, sqlCon))
                 {
                     VGglobal.global_log_to_file(callingmodule, queryz, 344, 4);
-                    fex = (int)cmSel.ExecuteScalar();
+                    anz = (int)cmSel.ExecuteScalar();
                 }
-                if (fex == 0)
+                if (anz == 0)
                 {
                     queryz = @"Insert into svg_ta_globalsettings ([settingname], [settingvalue]) values ('swyxusername', @parname)";
                 }
@@ -790,10 +789,10 @@ public class VGglobal
                 using (SqlCommand cmSel = new SqlCommand(queryz, sqlCon))
                 {
                     VGglobal.global_log_to_file(callingmodule, queryz, 344, 4);
-                    fex = (int)cmSel.ExecuteScalar();
+                    anz = (int)cmSel.ExecuteScalar();
                 }
 
-                if (fex == 0)
+                if (anz == 0)
                 {
                     queryz = string.Format(@"Insert into svg_ta_globalsettings ([settingname], [settingbinvalue]) values ('swyxpassword', @parpw)");
                 }
@@ -805,7 +804,7 @@ public class VGglobal
                 using (SqlCommand cmdz = new SqlCommand(queryz, sqlCon))
                 {
                     cmdz.CommandType = CommandType.Text;
-                    cmdz.Parameters.AddWithValue("@parpw", costpassword);
+                    cmdz.Parameters.AddWithValue("@parpw", passwordbytes);
                     cmdz.ExecuteNonQuery();
                 }
             }
@@ -881,16 +880,16 @@ public class VGglobal
                 }
                 // Get the password
 
-                byte[] costpassword = new byte[512];
+                byte[] passwordbytes;
                 query = string.Format("select settingbinvalue from svg_ta_globalsettings where settingname = 'swyxpassword'");
                 using (SqlCommand cmdz = new SqlCommand(query, sqlCon))
                 {
-                    costpassword = (byte[])cmdz.ExecuteScalar();
+                    passwordbytes = (byte[])cmdz.ExecuteScalar();
                 }
 
                 // Decrypt the password
-                costpassword = ProtectedData.Unprotect(costpassword, VGglobal.sql_entropy, DataProtectionScope.LocalMachine);
-                swyxpassword = Encoding.UTF8.GetString(costpassword);
+                passwordbytes = ProtectedData.Unprotect(passwordbytes, VGglobal.sql_entropy, DataProtectionScope.LocalMachine);
+                swyxpassword = Encoding.UTF8.GetString(passwordbytes);
 
                 global_log_to_file(callingmodule, string.Format("get_swyxuserinfo id {0} name {1} password {2}", swyxuserid, swyxusername, "****"), 4299, 4);
                 success = true;
