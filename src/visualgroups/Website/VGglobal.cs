@@ -177,13 +177,13 @@ public class VGglobal
     {
         string errormessage;
         long position = 0;
-        string dso = string.Empty;
+        string swyxserver = string.Empty;
 
-        dso = get_swyxserver_registry_cu(callingmodule);
+        swyxserver = get_swyxserver_registry_cu(callingmodule);
 
-        if (dso != string.Empty)
+        if (swyxserver != string.Empty)
         {
-            return dso;
+            return swyxserver;
         }
 
         try
@@ -195,7 +195,7 @@ public class VGglobal
             position = 3;
             object objKeyValue = rregkey.GetValue("swyxserver", "localhost");
             position = 4;
-            dso = objKeyValue.ToString();
+            swyxserver = objKeyValue.ToString();
             position = 5;
             rregkey.Close();
             position = 6;
@@ -206,9 +206,9 @@ public class VGglobal
         {
             errormessage = string.Format("Error in getting registryvalue swyxserverstring pos {0} error {1}", position, Err2.Message);
             global_log_to_file(callingmodule, errormessage, 1039, 0);
-            dso = "localhost";
+            swyxserver = "localhost";
         }
-        return dso;
+        return swyxserver;
     }
 
     public static string get_swyxserver_registry_cu(string callingmodule)
@@ -1103,9 +1103,9 @@ public class VGglobal
 
 
         }
-        catch (Exception hubb)
+        catch (Exception e)
         {
-            VGglobal.global_log_to_file(callingmodule, string.Format("Error in check_swyx_userlogin: {0}", hubb.Message), 9773, 0);
+            VGglobal.global_log_to_file(callingmodule, string.Format("Error in check_swyx_userlogin: {0}", e.Message), 9773, 0);
         }
         return login_ok;
 
