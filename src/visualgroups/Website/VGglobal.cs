@@ -365,7 +365,6 @@ public class VGglobal
         int hh;
         int mm;
         int ss;
-        string nextfile;
         string filematch = modulename + string.Format("-{0:00}{1:00}{2:00}-", dt.Year % 100, dt.Month, dt.Day);
         try
         {
@@ -377,8 +376,7 @@ public class VGglobal
                     {
                         try
                         {
-                            nextfile = fn;
-                            System.IO.FileInfo finfo = new System.IO.FileInfo(nextfile);
+                            System.IO.FileInfo finfo = new System.IO.FileInfo(fn);
                             if (finfo.Length < 20000000)
                             {
                                 hh = System.Convert.ToInt32(fn.Substring(fn.Length - 10, 2));
@@ -422,14 +420,12 @@ public class VGglobal
                 object objSqlserver = rregkey.GetValue("datasource");
                 if (objSqlserver != null)
                 {
-                    byte[] c2 = new byte[512];
-                    c2 = ProtectedData.Unprotect(objKeyValue, sql_entropy, DataProtectionScope.LocalMachine);
-                    string sqlpassword = Encoding.UTF8.GetString(c2);
+                    byte[] sqlpasswordbytes = ProtectedData.Unprotect(objKeyValue, sql_entropy, DataProtectionScope.LocalMachine);
+                    string sqlpassword = Encoding.UTF8.GetString(sqlpasswordbytes);
                     sqlpassword = sqlpassword.Trim().Replace("'", "''");
                     string sqlserver = objSqlserver.ToString();
-                    string sqldatabase = database.ToString();
-                    strresult = string.Format("Data Source={0};Initial Catalog={3};User Id={1};Password='{2}';", sqlserver, sqluser, sqlpassword, sqldatabase);
-                    logmask = string.Format("Data Source={0};Initial Catalog={3};User Id={1};Password='{2}';", sqlserver, sqluser, "********", sqldatabase);
+                    strresult = string.Format("Data Source={0};Initial Catalog={3};User Id={1};Password='{2}';", sqlserver, sqluser, sqlpassword, database);
+                    logmask = string.Format("Data Source={0};Initial Catalog={3};User Id={1};Password='{2}';", sqlserver, sqluser, "********", database);
                 }
             }
             position = 4;
